@@ -59,8 +59,7 @@ class Handler(BaseHTTPRequestHandler):
         if new:
             self.send_header("Set-Cookie", "BT_SESSION=%s; Path=/; HttpOnly" % sid)
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.wfile.write(data)
 
     def reply_json(self, code, obj, sid, new):
         data = json.dumps(obj, ensure_ascii=False).encode("utf-8")
@@ -114,12 +113,6 @@ class Handler(BaseHTTPRequestHandler):
             self.reply_json(200, {"status": True, "msg": "登录成功"}, sid, new)
         else:
             self.reply_json(200, {"status": False, "msg": "账号或密码错误"}, sid, new)
-
-    def other(self):
-        sid, _, new = self.session()
-        self.not_found(sid, new)
-
-    do_PUT = do_DELETE = do_PATCH = do_HEAD = do_OPTIONS = other
 
 
 def main():
