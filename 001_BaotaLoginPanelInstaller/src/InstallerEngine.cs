@@ -211,7 +211,10 @@ namespace BaotaLoginPanel.Installer {
                 try { Registry.CurrentUser.DeleteSubKeyTree(RegistryKeyPath, false); } catch { }
 
                 // 延迟自删除：留给主程序与正在执行的 uninstall.exe 释放文件句柄
-                string cmd = "/c ping 127.0.0.1 -n 3 >nul & rmdir /s /q \"" + installDir + "\"";
+                // 只删除安装写入的文件和 WebView2 数据目录，目录为空时才删除目录，不动其中的其他文件。
+                string cmd = "/c ping 127.0.0.1 -n 3 >nul & del /f /q";
+                foreach (string name in new List<string>(PayloadFiles) { "uninstall.exe", "install-warnings.log" }) cmd += " \"" + Path.Combine(installDir, name) + "\"";
+                cmd += " & rmdir /s /q \"" + Path.Combine(installDir, "BaotaLoginPanel.exe.WebView2") + "\" & rmdir \"" + installDir + "\"";
                 Process.Start(new ProcessStartInfo("cmd.exe", cmd) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
 
                 result.Success = true;

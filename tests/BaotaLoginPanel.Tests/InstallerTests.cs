@@ -114,6 +114,14 @@ namespace BaotaLoginPanel.Tests
             Assert.Null(InstallLocation());
             Assert.False(Directory.Exists(InstallerEngine.StartMenuFolder));
             Support.PumpUntil(() => !Directory.Exists(dir), 15000);
+
+            // A folder that already held the user's own files keeps them.
+            string shared = Support.NewDir();
+            File.WriteAllText(Path.Combine(shared, "notes.txt"), "mine");
+            InstallSilently(shared);
+            Assert.Equal(0, Support.RunExe(Path.Combine(shared, "uninstall.exe"), "/uninstall /S"));
+            Support.PumpUntil(() => Directory.GetFileSystemEntries(shared).Length == 1, 15000);
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(shared, "notes.txt")));
         }
     }
 }
