@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -65,10 +66,10 @@ namespace BaotaLoginPanel.Installer {
             get {
                 string root = GetSpecialRootOverride();
                 if (root.Length > 0) {
-                    return Path.Combine(Path.Combine(root, "Desktop"), "宝塔面板登录器.lnk");
+                    return Path.Combine(Path.Combine(root, "Desktop"), ProductName + ".lnk");
                 }
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                return Path.Combine(desktop, "宝塔面板登录器.lnk");
+                return Path.Combine(desktop, ProductName + ".lnk");
             }
         }
 
@@ -84,7 +85,7 @@ namespace BaotaLoginPanel.Installer {
         }
 
         public static string StartMenuShortcutPath {
-            get { return Path.Combine(StartMenuFolder, "宝塔面板登录器.lnk"); }
+            get { return Path.Combine(StartMenuFolder, ProductName + ".lnk"); }
         }
 
         public static InstallResult Install(string installDir, bool desktopShortcut, bool allowFallback, Action<int, string> report) {
@@ -341,7 +342,7 @@ namespace BaotaLoginPanel.Installer {
                 k.SetValue("QuietUninstallString", "\"" + un + "\" /uninstall /S");
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-                k.SetValue("InstallDate", System.DateTime.Now.ToString("yyyyMMdd"));
+                k.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                 // Size is reported in KB and is at least 1. For example, 500 bytes gives 0 and
                 // becomes 1, and 3,145,728 bytes gives 3072.
                 int kb = (int)Math.Max(1L, totalBytes / 1024L);
@@ -371,8 +372,8 @@ namespace BaotaLoginPanel.Installer {
             } finally {
                 // Releases the shortcut before the shell that created it, so neither COM object
                 // waits for garbage collection.
-                if (shortcut != null && System.Runtime.InteropServices.Marshal.IsComObject(shortcut)) System.Runtime.InteropServices.Marshal.ReleaseComObject(shortcut);
-                if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell)) System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
+                if (shortcut != null && Marshal.IsComObject(shortcut)) Marshal.ReleaseComObject(shortcut);
+                if (shell != null && Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
             }
         }
 

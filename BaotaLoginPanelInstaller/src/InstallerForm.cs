@@ -192,7 +192,7 @@ namespace BaotaLoginPanel.Installer
             successPanel.Controls.Add(title);
 
             Label sub = new Label();
-            sub.Text = "宝塔面板登录器 v1.1.1 已安装";
+            sub.Text = "宝塔面板登录器 v" + InstallerEngine.Version + " 已安装";
             sub.Font = Theme.Ui(8.5F);
             sub.ForeColor = Theme.Text2;
             sub.BackColor = Color.White;
@@ -329,14 +329,13 @@ namespace BaotaLoginPanel.Installer
 
             // Values are read on the UI thread before the worker starts, because the worker must
             // not touch controls.
-            string installDir = dir;
             bool desktop = desktopCheck.Checked;
 
             Thread worker = new Thread(delegate()
             {
                 // The form always passes true as the third argument. Progress callbacks arrive on
                 // the worker thread.
-                InstallResult result = InstallerEngine.Install(installDir, desktop, true, delegate(int value, string message)
+                InstallResult result = InstallerEngine.Install(dir, desktop, true, delegate(int value, string message)
                 {
                     try
                     {
@@ -352,7 +351,7 @@ namespace BaotaLoginPanel.Installer
                 });
                 try
                 {
-                    BeginInvoke((Action)delegate { OnInstallFinished(result, installDir); });
+                    BeginInvoke((Action)delegate { OnInstallFinished(result, dir); });
                 }
                 catch { }
             });
@@ -492,7 +491,7 @@ namespace BaotaLoginPanel.Installer
             Theme.DrawPagoda(g, new RectangleF(28, 24, 40, 40));
             TextRenderer.DrawText(g, "宝塔面板登录器", Theme.Ui(14F, FontStyle.Bold),
                 new Rectangle(80, 26, 260, 26), Theme.Text, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-            TextRenderer.DrawText(g, "安装程序 · v1.1.1", Theme.Ui(7.5F),
+            TextRenderer.DrawText(g, "安装程序 · v" + InstallerEngine.Version, Theme.Ui(7.5F),
                 new Rectangle(81, 52, 260, 16), Theme.Text3, TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
             // 关闭按钮
@@ -513,7 +512,7 @@ namespace BaotaLoginPanel.Installer
             }
 
             // 底部小字
-            TextRenderer.DrawText(g, "安装程序 v1.1.1 · 仅连接你填写的面板地址", Theme.Ui(7.5F),
+            TextRenderer.DrawText(g, "安装程序 v" + InstallerEngine.Version + " · 仅连接你填写的面板地址", Theme.Ui(7.5F),
                 new Rectangle(0, 440, Width, 18), Theme.Text3, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
             // Called after the custom drawing so anything base painting adds lands on top.
